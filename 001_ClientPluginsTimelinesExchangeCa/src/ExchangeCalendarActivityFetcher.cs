@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using ClientPlugins.Timelines;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Excluding;
+using Finkit.ManicTime.Plugins.Folders;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
+using Finkit.ManicTime.Shared.Time;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar;
+
+public class ExchangeCalendarActivityFetcher : IActivityFetcher
+{
+    private readonly ITimelineEntityFactory _timelineEntityFactory;
+    private readonly Office365Credentials _credentials;
+    private readonly Office365CalendarService _office365CalendarService;
+    private readonly IPE _iPE;
+    private readonly GlobalAppSettings _globalAppSettings;
+
+    public ExchangeCalendarActivityFetcher(
+        ITimelineEntityFactory timelineEntityFactory,
+        Office365Credentials credentials,
+        Office365CalendarService office365CalenderService,
+        IPE iIpe,
+        GlobalAppSettings globalAppSettings
+    )
+    {
+        _timelineEntityFactory = timelineEntityFactory;
+        _office365CalendarService = office365CalenderService;
+        _iPE = iIpe;
+        _globalAppSettings = globalAppSettings;
+        _credentials = credentials;
+    }
+    public IEnumerable<Activity> Enumerate(
+        Timeline timeline,
+        int startDate,
+        int endDate,
+        string query,
+        DefaultNodeBehavior defaultNodeBehavior
+    )
+    {
+        var timelineDataSource = new ClientPluginDataSource();
+        var activities = timelineDataSource
+            .GetCachedActivities(startDate, endDate)
+            .OrderBy(a => a.EndTime);
+        
+        foreach (IActivity activity in activities)
+        {
+            if (activity.EndTime.CompareTo(startDate) < 0
+                || activity.StartTime.CompareTo(endDate) > 0
+            )
+            {
+                continue;
+            }
+            bool someday = (bool)activity.GetProperty("Subject", String.Empty, "someday");
+            if (someday && !query.Contains("someday",StringComparison.CurrentCultureIgnoreCase))
+                continue;
+            string name = (string)activity.GetProperty("Subject", String.Empty);
+            Group group = _timelineEntityFactory.Create<Group>(timeline);
+            group.Name = name;
+
+            Activity trackedActivity = _timelineEntityFactory.Create<Activity>(timeline);
+            trackedActivity.StartTime = activity.StartTime;
+            trackedActivity.EndTime = activity.EndTime;
+            trackedActivity.Group = group;
+            yield return trackedActivity;
+        }
+    }
+}

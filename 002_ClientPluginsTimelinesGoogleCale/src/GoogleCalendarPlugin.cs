@@ -1,0 +1,46 @@
+#nullable enable
+using System.Linq;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+
+namespace ClientPlugins.Timelines.GoogleCalendar;
+using Microsoft.Extensions.DependencyInjection;
+using ManicTime;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+
+[Plugin]
+public class GoogleCalendarPlugin 
+{
+    public const string SourceTypeName = "ManicTime/GoogleCalendar";
+
+    public const string TimelineTypeName = SourceTypeName;
+
+    const string TranslationKey = "ManicTime.Plugin.GoogleCalendar.Name";
+}
+#region Importer registration
+
+/// <summary>
+/// Implements the IServiceConfigurator interface from ManicTime.Api.
+/// This class is used to register additional services which are required for the imports.
+/// </summary>
+public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
+{
+    private readonly PluginContext _pluginContext;
+
+    public GoogleCalendarPluginServiceConfigurator(PluginContext pluginContext)
+    {
+        _pluginContext = pluginContext;
+    }
+    public void ConfigureServices(IServiceCollection services)
+    {
+        services.AddSingleton<GoogleCalendarService>(new GoogleCalendarService(_pluginContext.ContentDir));
+        services.AddSingleton<GoogleCalendarDayViewLoader>();
+        services.AddSingleton<GoogleCalendarImporter>();
+        services.AddSingleton<GoogleCalendarActivityFetcher>();
+    }
+}
+
+#endregion

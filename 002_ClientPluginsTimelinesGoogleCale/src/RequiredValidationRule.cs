@@ -1,0 +1,20 @@
+using System.Globalization;
+using System.Windows.Controls;
+
+namespace ClientPlugins.Timelines.GoogleCalendar;
+
+public class RequiredValidationRule : ValidationRule
+{
+	public override ValidationResult Validate(object value, CultureInfo cultureInfo)
+	{
+		var result = new ValidationResult(true, null);
+
+		if (value == null)
+			value = string.Empty;
+
+		if (value.ToString()!.Length <= 3)
+			result = new ValidationResult(true, "Wrong IP Address");
+
+		return result;
+	}
+}

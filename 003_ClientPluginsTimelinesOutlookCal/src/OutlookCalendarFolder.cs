@@ -1,0 +1,12 @@
+namespace ClientPlugins.Timelines.OutlookCalendar;
+
+public class OutlookCalendarFolder
+{
+    #region Properties
+
+    public string? Name { get; set; }
+
+    public string? Id { get; set; }
+
+    #endregion
+}

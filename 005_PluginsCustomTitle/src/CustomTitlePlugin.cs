@@ -1,0 +1,108 @@
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Logging;
+using Plugins.CustomTitle.Rules;
+
+namespace Plugins.CustomTitle;
+
+using Finkit.ManicTime.Shared.Plugins;
+using System;
+using System.IO;
+
+[Plugin]
+public class CustomTitlePlugin: IDisposable
+{
+    private readonly CustomTitleRetreiver _customTitleRetreiver;
+    private readonly JumpListRecentFileRetriever _jumpListRecentFileRetriever;
+    private readonly IDisposable _appSettingsSubscription;
+
+    public CustomTitlePlugin(
+        GlobalAppSettings appSettings,
+        JumpListRecentFileRetriever jumpListRecentFileRetriever,
+        CustomTitleRetreiver customTitleRetreiver)
+    {
+        _customTitleRetreiver = customTitleRetreiver;
+        _jumpListRecentFileRetriever = jumpListRecentFileRetriever;
+
+        AssertExistOrCreate(_customTitleRetreiver.GetLocalRulesFilePath());
+        _appSettingsSubscription = appSettings.SafeSubscribe(HandleAppSettingsChanged);
+        HandleAppSettingsChanged(appSettings.GetSnapshot());
+        ProcessGlobalRulesFile(Path.Combine(appSettings.GetSnapshot().DataDir(), Resource.DefaultRulesFileName),_customTitleRetreiver.GetLocalRulesFilePath());
+    }
+    
+
+    private void HandleAppSettingsChanged(IGlobalAppSettingsSnapshot appSettings)
+    {
+        var plugin = appSettings.Get<bool?>(Resource.IsEnabledSettingsKey);
+        _jumpListRecentFileRetriever.SetIsEnabled(plugin ?? false);
+    }
+    
+
+    private void ProcessGlobalRulesFile(string gloalRulesFilePath,string localRulesFilePath)
+    {
+        try
+        {
+            if (File.Exists(gloalRulesFilePath))
+            {
+                if (File.ReadAllText(gloalRulesFilePath) == Resource.LocalizedString)
+                {
+                    File.Delete(gloalRulesFilePath);
+                    return;
+                }
+
+                {
+                    if (!File.Exists(localRulesFilePath))
+                    {
+                        EnsureDirectoryExists(localRulesFilePath);
+                        File.Move(gloalRulesFilePath, localRulesFilePath);
+
+                    }
+                    else
+                    {
+                        if (File.ReadAllText(localRulesFilePath) == Resource.LocalizedString)
+                        {
+                            File.Delete(localRulesFilePath);
+                            File.Move(gloalRulesFilePath, localRulesFilePath);
+                        }
+                    }
+                }
+               
+            }
+        }
+        catch (Exception e)
+        {
+            ApplicationLog.WriteError(e);
+        }
+    }
+
+    private void AssertExistOrCreate(string localRulesFile)
+    {
+        try
+        {
+            if (!File.Exists(localRulesFile))
+            {
+                EnsureDirectoryExists(localRulesFile);
+                File.WriteAllText(localRulesFile,Resource.LocalizedString);
+                ApplicationLog.WriteInfo("Created {path}",localRulesFile);
+            }
+        }
+        catch (Exception e)
+        {
+            ApplicationLog.WriteError(e);
+        }
+    }
+
+    private static void EnsureDirectoryExists(string filePath)
+    {
+        var directory = Path.GetDirectoryName(filePath);
+        if (directory != null && !Directory.Exists(directory))
+        {
+            Directory.CreateDirectory(directory);
+        }
+    }
+
+    public void Dispose()
+    {
+        _appSettingsSubscription.Dispose();
+        _customTitleRetreiver.Dispose();
+    }
+}

@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Finkit.ManicTime.Common.Win32.COM;
+using Finkit.ManicTime.Shared;
+using ManicTime;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
+using Microsoft.Extensions.DependencyInjection;
+using System.Runtime.InteropServices;
+
+namespace Plugins.AutoDeskInventor;
+
+public class AutoDeskInventorPluginServiceConfigurator : IServiceConfigurator
+{
+    public void ConfigureServices(IServiceCollection services)
+    {
+        services.AddSingleton<IDocumentRetreiver, InventorRetriever>();
+    }
+}
+
+[DocumentRetreiver(DocumentCacheOption = DocumentCacheOption.OnlyActiveDocument)]
+public class InventorRetriever : DocumentRetreiverBase
+{
+    private const uint RpcServerCallRetryLater = 2147549450u;
+
+    protected override bool CheckForProcess(ApplicationInfo application)
+    {
+        return string.Equals(application.ProcessName, "INVENTOR", StringComparison.OrdinalIgnoreCase);
+    }
+
+    private readonly Dictionary<string, DocumentInfo> _invApplications = new Dictionary<string, DocumentInfo>();
+
+    private DocumentInfo? GetActiveDocumentFromApplication()
+    {
+        DocumentInfo? result = default;
+
+        dynamic? inventor = null;
+
+        try
+        {
+            inventor = MarshalEx.GetActiveObject("Inventor.Application");
+
+            dynamic? path = ReflectionDynamicWrapperExtension.AsDynamic(ReflectionDynamicWrapperExtension.AsDynamic(inventor).ActiveDocument).FullDocumentName;
+
+            if (string.IsNullOrEmpty(path)) return null;
+
+            result = new DocumentInfo()
+            {
+                DocumentGroupName = Path.GetFileNameWithoutExtension(path),
+                DocumentName = path,
+                DocumentType = "Inventor Document"
+            };
+
+            return result;
+        }
+        finally
+        {
+            if(inventor != null)
+            {
+                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(inventor);
+            }
+        }
+    }
+}

@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+using Finkit.ManicTime.Common.Win32.COM;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
+
+namespace Plugins.MsProject;
+
+[DocumentRetreiver(DocumentCacheOption = DocumentCacheOption.NonWindowMessages)]
+public class MsProjectRetriever : DocumentRetreiverBase
+{
+    protected override bool CheckForProcess(ApplicationInfo application)
+    {
+        return string.Equals(application.ProcessName, "WINPROJ", StringComparison.InvariantCultureIgnoreCase);
+    }
+
+    private const uint RPC_E_SERVERCALL_RETRYLATER = 0x8001010A;
+
+    private DocumentInfo? FindAndAddDocumentByHandle()
+    {
+        DocumentInfo documentInfo;
+        dynamic? applicationObject = null;
+        try
+        {
+            applicationObject = MarshalEx.GetActiveObject("MSProject.Application");
+            dynamic document = ReflectionDynamicWrapperExtension.DynamicWrap(applicationObject).ActiveProject;
+            dynamic fullName = ReflectionDynamicWrapperExtension.DynamicWrap(document).FullName;
+            if (string.IsNullOrEmpty(fullName))
+            {
+                return null;
+            }
+
+            documentInfo = new DocumentInfo();
+            documentInfo.DocumentGroupName = Path.GetDirectoryName(fullName);
+            documentInfo.DocumentName = fullName;
+            documentInfo.DocumentType = "MS_PROJECT";
+            return documentInfo;
+        }
+        finally
+        {
+            if (applicationObject != null) Marshal.ReleaseComObject(applicationObject);
+        }
+    }
+
+    private readonly Dictionary<string, DocumentInfo> _hash = new Dictionary<string, DocumentInfo>();
+}
