@@ -146,6 +146,18 @@ public partial class DocumentSocketServer
         Clear();
     }
 
+    private void Clear()
+    {
+        DocumentCacheById.Clear();
+        DocumentCacheByProcessName.Clear();
+        if (wss == null || !wss.IsListening)
+        {
+            wss = new WebSocketServer(port);
+            wss.AddWebSocketService<DocumentExtension>("/");
+            wss.Start();
+        }
+    }
+
     private int port;
     private WebSocketServer wss;
 
