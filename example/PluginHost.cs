@@ -37,8 +37,7 @@ public sealed class PluginHost : IDisposable
             {
                 if (typeof(IServiceConfigurator).IsAssignableFrom(type))
                 {
-                    var takesContext = type.GetConstructors().Any(c => c.GetParameters().Any(p => p.ParameterType == typeof(PluginContext)));
-                    var configurator = (IServiceConfigurator)(takesContext ? Activator.CreateInstance(type, context)! : Activator.CreateInstance(type)!);
+                    var configurator = (IServiceConfigurator)(TakesContext(type) ? Activator.CreateInstance(type, context)! : Activator.CreateInstance(type)!);
                     configurator.ConfigureServices(services);
                 }
                 if (type.GetCustomAttribute<PluginAttribute>() != null)
@@ -65,10 +64,13 @@ public sealed class PluginHost : IDisposable
         StatusProviders = Services.GetServices<IApplicationStatusProvider>().ToArray();
         foreach (var (type, context) in plugins)
         {
-            Plugins.Add(ActivatorUtilities.CreateInstance(Services, type, context));
+            Plugins.Add(TakesContext(type) ? ActivatorUtilities.CreateInstance(Services, type, context) : ActivatorUtilities.CreateInstance(Services, type));
             output.WriteLine($"plugin: {type.FullName}");
         }
     }
+
+    private static bool TakesContext(Type type) =>
+        type.GetConstructors().Any(c => c.GetParameters().Any(p => p.ParameterType == typeof(PluginContext)));
 
     private static Func<T> MakeFunc<T>(IServiceProvider provider) where T : notnull => () => provider.GetRequiredService<T>();
 

@@ -1,6 +1,5 @@
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Logging;
-using Plugins.CustomTitle.Rules;
 
 namespace Plugins.CustomTitle;
 

@@ -3,7 +3,6 @@ using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Microsoft.Extensions.DependencyInjection;
-using Plugins.CustomTitle.Rules;
 
 namespace Plugins.CustomTitle;
 

@@ -7,6 +7,7 @@ using System.Text;
 using JumpList;
 using JumpList.Automatic;
 using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.TimeProviders;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 
@@ -49,6 +50,29 @@ namespace Plugins.CustomTitle
             if (enabled)
             {
                 ConfigureJumpLists();
+            }
+        }
+
+        public (string? filePath, bool checkedInJumpList) GetRecentFilePathDocument(string documentGroupName, int processId)
+        {
+            try
+            {
+                var associated = GetAssociatedAutomaticDestination(processId);
+                var recent = associated != null
+                    ? GetMostRecentAutomaticDestinationFile(associated, documentGroupName)
+                    : GetMostRecentAutomaticDestinationFile(documentGroupName);
+                if (recent.IsNull())
+                {
+                    return (null, true);
+                }
+
+                _jumpListFiles[processId] = recent.appId;
+                return (recent.fullPath, true);
+            }
+            catch (Exception e)
+            {
+                ApplicationLog.WriteError(e);
+                return (null, false);
             }
         }
 
@@ -200,6 +224,14 @@ namespace Plugins.CustomTitle
             var filtered = filesWithModifiedDate.Where(x => x.LastWriteTime > Clock.System.DateTimeToday().Subtract(IgnoreOlderThan) && !IgnoredExtensions.Contains(x.AppId));
             var filesWithModifiedDateArray = filtered.ToArray();
             return filesWithModifiedDateArray;
+        }
+    }
+
+    internal static class AutomaticDestinationFileExtensions
+    {
+        public static bool IsNull(this (string? appId, string? fullPath, DateTimeOffset? timestamp) file)
+        {
+            return file.fullPath == null;
         }
     }
 }

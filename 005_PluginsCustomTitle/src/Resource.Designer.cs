@@ -41,5 +41,23 @@ namespace Plugins.CustomTitle {
                 return Resources.GetString("VisualStudioProjectSetting", resourceCulture);
             }
         }
+
+        /// <summary>
+        ///   Looks up a localized string similar to CustomTitlePluginRules.txt.
+        /// </summary>
+        internal static string DefaultRulesFileName {
+            get {
+                return Resources.GetString("DefaultRulesFileName", resourceCulture);
+            }
+        }
+
+        /// <summary>
+        ///   Looks up a localized string similar to CustomTitle.UseJumpListFullPath.
+        /// </summary>
+        internal static string IsEnabledSettingsKey {
+            get {
+                return Resources.GetString("IsEnabledSettingsKey", resourceCulture);
+            }
+        }
     }
 }

@@ -31,6 +31,24 @@ public class InventorRetriever : DocumentRetreiverBase
 
     private readonly Dictionary<string, DocumentInfo> _invApplications = new Dictionary<string, DocumentInfo>();
 
+    protected override DocumentInfo? GetDocumentInfo(ApplicationInfo application)
+    {
+        var window = application.WindowHandle.ToString();
+        try
+        {
+            var info = GetActiveDocumentFromApplication();
+            if (info != null)
+            {
+                _invApplications[window] = info;
+            }
+            return info;
+        }
+        catch (COMException e) when ((uint)e.ErrorCode == RpcServerCallRetryLater)
+        {
+            return _invApplications.GetValueOrDefault(window);
+        }
+    }
+
     private DocumentInfo? GetActiveDocumentFromApplication()
     {
         DocumentInfo? result = default;

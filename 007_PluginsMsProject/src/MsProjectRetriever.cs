@@ -18,6 +18,24 @@ public class MsProjectRetriever : DocumentRetreiverBase
 
     private const uint RPC_E_SERVERCALL_RETRYLATER = 0x8001010A;
 
+    protected override DocumentInfo? GetDocumentInfo(ApplicationInfo application)
+    {
+        var window = application.WindowHandle.ToString();
+        try
+        {
+            var info = FindAndAddDocumentByHandle();
+            if (info != null)
+            {
+                _hash[window] = info;
+            }
+            return info;
+        }
+        catch (COMException e) when ((uint)e.ErrorCode == RPC_E_SERVERCALL_RETRYLATER)
+        {
+            return _hash.GetValueOrDefault(window);
+        }
+    }
+
     private DocumentInfo? FindAndAddDocumentByHandle()
     {
         DocumentInfo documentInfo;
