@@ -5,7 +5,7 @@ var dataDir = Path.GetFullPath(args.Length > 0 ? args[0] : Path.Combine(Path.Get
 Directory.CreateDirectory(dataDir);
 using var host = new PluginHost(dataDir, Console.Out);
 Console.WriteLine($"data folder: {dataDir}");
-Console.WriteLine("commands: window <process> <pid> <title…> | setting <key> <value> | quit");
+Console.WriteLine("commands: window <process> <pid> <title…> | setting <key> <value> | day <timeline.json> <yyyy-mm-dd> | search <timeline.json> <from> <to> [query] | quit");
 
 string? line;
 while ((line = Console.ReadLine()) != null)
@@ -26,6 +26,12 @@ while ((line = Console.ReadLine()) != null)
                 host.Settings.Set(words[1], words[2]);
                 Console.WriteLine($"setting: {words[1]} = {words[2]}");
                 break;
+            case "day" when words.Length == 3:
+                host.Day(host.LoadTimeline(words[1]), DateOnly.Parse(words[2]), Console.Out);
+                break;
+            case "search" when words.Length >= 4:
+                host.Search(host.LoadTimeline(words[1]), DateOnly.Parse(words[2]), DateOnly.Parse(words[3]), string.Join(' ', words.Skip(4)), Console.Out);
+                break;
             default:
                 Console.WriteLine("unknown command: " + line);
                 break;
@@ -33,6 +39,6 @@ while ((line = Console.ReadLine()) != null)
     }
     catch (Exception e)
     {
-        Console.WriteLine($"error: {e.GetType().Name}: {e.Message}");
+        Console.WriteLine($"error: {e.GetType().Name}: {e.GetBaseException().Message}");
     }
 }

@@ -6,13 +6,13 @@ using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
-using Finkit.ManicTime.Plugins.Excluding;
 using Finkit.ManicTime.Plugins.Folders;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
-using Finkit.ManicTime.Shared.Time;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar;
 
@@ -46,15 +46,28 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
         DefaultNodeBehavior defaultNodeBehavior
     )
     {
+        var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
+        var exchangeTimeline = (ExchangeCalendarTimeline)timeline;
+        if (exchangeTimeline.AccessToken != null)
+            _credentials.SetGlobalCredentialsFromTimelineOptions(exchangeTimeline);
+
+        for (var date = endDate; date >= startDate; date--)
+        {
+        var from = date.AsStartDateTime(dayStartShift);
+        var to = date.AsEndDateTime(dayStartShift);
         var timelineDataSource = new ClientPluginDataSource();
+        timelineDataSource.Put(from.GetSystemTimeTicks(), to.GetSystemTimeTicks(),
+            ExchangeCalendarImporter.GetEvents(exchangeTimeline, () => _timelineEntityFactory.Create<Group>(timeline),
+                () => _timelineEntityFactory.Create<Activity>(timeline), from, to,
+                _office365CalendarService, _iPE.Decrypt, dayStartShift));
         var activities = timelineDataSource
-            .GetCachedActivities(startDate, endDate)
+            .GetCachedActivities(from.GetSystemTimeTicks(), to.GetSystemTimeTicks())
             .OrderBy(a => a.EndTime);
         
         foreach (IActivity activity in activities)
         {
-            if (activity.EndTime.CompareTo(startDate) < 0
-                || activity.StartTime.CompareTo(endDate) > 0
+            if (activity.EndTime.CompareTo(from) < 0
+                || activity.StartTime.CompareTo(to) > 0
             )
             {
                 continue;
@@ -71,6 +84,7 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
             trackedActivity.EndTime = activity.EndTime;
             trackedActivity.Group = group;
             yield return trackedActivity;
+        }
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Finkit.ManicTime.Client.Utils;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
@@ -10,6 +9,7 @@ using Finkit.ManicTime.Plugins.Folders;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Helpers;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar;
@@ -47,8 +47,17 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
         ThreadHelper.QueueUserWorkItem(() =>
             {
                 var timelines = new List<Timeline> { timelinesWithTimestamps.Keys.First() };
+                try
+                {
+                var timeline = (ExchangeCalendarTimeline)timelines[0];
+                if (timeline.AccessToken != null)
+                    _credentials.SetGlobalCredentialsFromTimelineOptions(timeline);
 
                 var timelineDataSource = new ClientPluginDataSource();
+                timelineDataSource.Put(fromLocalTime.GetSystemTimeTicks(), toLocalTime.GetSystemTimeTicks(),
+                    ExchangeCalendarImporter.GetEvents(timeline, () => _timelineEntityFactory.Create<Group>(timeline),
+                        () => _timelineEntityFactory.Create<Activity>(timeline), fromLocalTime, toLocalTime,
+                        _office365CalendarService, _iPE.Decrypt, _globalAppSettings.GetSnapshot().GetDayStartShift()));
                     Activity[] activities = timelineDataSource
                         .GetCachedActivities(
                             fromLocalTime.GetSystemTimeTicks(),
@@ -91,6 +100,11 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
                     allLoadResults[timelines[0]] = loadResult;
                     
                 onLoadComplete(allLoadResults, null);
+                }
+                catch (Exception e)
+                {
+                    onLoadComplete(timelines.ToDictionary(t => t, t => (DayViewLoadResult)null), e);
+                }
 
             }
         );

@@ -87,6 +87,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                                                ? " [" + string.Join(", ", item.Categories) + "]"
                                                : "");
                     var subject = item.Subject;
+                    activity.Properties["Subject"] = subject;
 
                     if (item.IsAllDay == false)
                     {
@@ -167,6 +168,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 }
 
                 var subject = item.Subject;
+                activity.Properties["Subject"] = subject;
                 
                 activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(subject);
                 activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(subject);

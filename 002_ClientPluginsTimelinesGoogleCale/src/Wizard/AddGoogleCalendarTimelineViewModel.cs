@@ -1,4 +1,4 @@
-using Oblatix.ManicTime.Client.Main;
+using Finkit.ManicTime.Client.Main;
 using Google.Apis.Calendar.v3;
 using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Services;
@@ -6,14 +6,14 @@ using System;
 using Google.Apis.Auth.OAuth2;
 using System.Linq;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Helpers;
 using System.Threading;
 using System.Windows;
 

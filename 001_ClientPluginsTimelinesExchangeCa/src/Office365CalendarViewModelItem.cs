@@ -1,0 +1,35 @@
+using System.ComponentModel;
+using System.Windows.Media;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    public class Office365CalendarViewModelItem : INotifyPropertyChanged
+    {
+        public string Id { get; set; }
+
+        public string Name { get; set; }
+
+        public Color CalendarColor { get; set; }
+
+        private bool _isChecked;
+
+        public bool IsChecked
+        {
+            get => _isChecked;
+            set
+            {
+                if (_isChecked == value)
+                    return;
+                _isChecked = value;
+                OnPropertyChanged(nameof(IsChecked));
+            }
+        }
+
+        protected void OnPropertyChanged(string propertyName)
+        {
+            PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
+        }
+
+        public event PropertyChangedEventHandler PropertyChanged = (o, e) => { };
+    }
+}
