@@ -77,6 +77,7 @@ public sealed class PluginHost : IDisposable
         }
 
         Services = services.BuildServiceProvider();
+        Finkit.ManicTime.Client.Startup.Services.Provider = Services;
         Retrievers = Services.GetServices<IDocumentRetreiver>()
             .OrderBy(r => r.GetType().GetCustomAttribute<DocumentRetreiverAttribute>()?.CallOrder ?? int.MaxValue)
             .ToArray();

@@ -13,7 +13,6 @@ using Finkit.ManicTime.Client.Timelines.TimelineMenu;
 using Finkit.ManicTime.Client.TimelineViews;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common.AppSettings;
-using Finkit.ManicTime.Common.Core.TimeProvider;
 using Finkit.ManicTime.Common.Localization;
 using Finkit.ManicTime.Common.Ml;
 using Finkit.ManicTime.Common.Plugins;
@@ -33,7 +32,7 @@ using Timeline = Finkit.ManicTime.Plugins.Timelines.Timeline;
 namespace ClientPlugins.Timelines.OutlookCalendar;
 
 [UsedImplicitly]
-public class OutlookCalendarPlugin : ITimelinePlugin
+public partial class OutlookCalendarPlugin : ITimelinePlugin
 {
     private readonly HashSet<TimelineMenuItem> _menuItems = new();
     private AddOutlookCalendarSourceTimelineViewModel _page1ViewModel;

@@ -256,7 +256,7 @@ namespace Finkit.ManicTime.Plugins
     }
 }
 
-namespace Finkit.ManicTime.Plugins.TimelineSources
+namespace Finkit.ManicTime.Plugins.Timelines
 {
     public static class TimelineSource
     {

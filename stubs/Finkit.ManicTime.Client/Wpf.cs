@@ -62,3 +62,14 @@ namespace Finkit.ManicTime.Client.Views
             MessageBox.Show(owner, message, title, buttons == MessageButtons.Ok ? MessageBoxButton.OK : MessageBoxButton.OKCancel);
     }
 }
+
+namespace Finkit.ManicTime.Client.Picker
+{
+    using System.Windows.Input;
+
+    public static class HelperMethods
+    {
+        public static bool IsNumeric(Key key) =>
+            key is >= Key.D0 and <= Key.D9 or >= Key.NumPad0 and <= Key.NumPad9;
+    }
+}

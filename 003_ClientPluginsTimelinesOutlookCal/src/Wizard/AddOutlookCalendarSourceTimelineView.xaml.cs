@@ -4,12 +4,8 @@ using System.Runtime.CompilerServices;
 
 namespace ClientPlugins.Timelines.OutlookCalendar.Wizard;
 
-public partial class AddOutlookCalendarSourceTimelineView : ViewControl
+public partial class AddOutlookCalendarSourceTimelineView
 {
-    public AddOutlookCalendarSourceTimelineView()
-    {
-        InitializeComponent();
-    }
 }
 
 public class OutlookCalendarModelItem : INotifyPropertyChanged
