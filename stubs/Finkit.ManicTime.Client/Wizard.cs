@@ -77,8 +77,6 @@ namespace Finkit.ManicTime.Client.Main.Views
 
         public virtual Task<bool> CanMoveToNextPage() => Task.FromResult(true);
 
-        public void Cancel() => OnCancel();
-
         protected virtual void OnCancel()
         {
         }
