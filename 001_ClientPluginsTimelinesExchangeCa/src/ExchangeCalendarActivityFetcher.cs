@@ -53,38 +53,38 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
 
         for (var date = endDate; date >= startDate; date--)
         {
-        var from = date.AsStartDateTime(dayStartShift);
-        var to = date.AsEndDateTime(dayStartShift);
-        var timelineDataSource = new ClientPluginDataSource();
-        timelineDataSource.Put(from.GetSystemTimeTicks(), to.GetSystemTimeTicks(),
-            ExchangeCalendarImporter.GetEvents(exchangeTimeline, () => _timelineEntityFactory.Create<Group>(timeline),
-                () => _timelineEntityFactory.Create<Activity>(timeline), from, to,
-                _office365CalendarService, _iPE.Decrypt, dayStartShift));
-        var activities = timelineDataSource
-            .GetCachedActivities(from.GetSystemTimeTicks(), to.GetSystemTimeTicks())
-            .OrderBy(a => a.EndTime);
-        
-        foreach (IActivity activity in activities)
-        {
-            if (activity.EndTime.CompareTo(from) < 0
-                || activity.StartTime.CompareTo(to) > 0
-            )
-            {
-                continue;
-            }
-            bool someday = (bool)activity.GetProperty("Subject", String.Empty, "someday");
-            if (someday && !query.Contains("someday",StringComparison.CurrentCultureIgnoreCase))
-                continue;
-            string name = (string)activity.GetProperty("Subject", String.Empty);
-            Group group = _timelineEntityFactory.Create<Group>(timeline);
-            group.Name = name;
+            var from = date.AsStartDateTime(dayStartShift);
+            var to = date.AsEndDateTime(dayStartShift);
+            var timelineDataSource = new ClientPluginDataSource();
+            timelineDataSource.Put(from.GetSystemTimeTicks(), to.GetSystemTimeTicks(),
+                ExchangeCalendarImporter.GetEvents(exchangeTimeline, () => _timelineEntityFactory.Create<Group>(timeline),
+                    () => _timelineEntityFactory.Create<Activity>(timeline), from, to,
+                    _office365CalendarService, _iPE.Decrypt, dayStartShift));
+            var activities = timelineDataSource
+                .GetCachedActivities(from.GetSystemTimeTicks(), to.GetSystemTimeTicks())
+                .OrderBy(a => a.EndTime);
 
-            Activity trackedActivity = _timelineEntityFactory.Create<Activity>(timeline);
-            trackedActivity.StartTime = activity.StartTime;
-            trackedActivity.EndTime = activity.EndTime;
-            trackedActivity.Group = group;
-            yield return trackedActivity;
-        }
+            foreach (IActivity activity in activities)
+            {
+                if (activity.EndTime.CompareTo(from) < 0
+                    || activity.StartTime.CompareTo(to) > 0
+                )
+                {
+                    continue;
+                }
+                bool someday = (bool)activity.GetProperty("Subject", String.Empty, "someday");
+                if (someday && !query.Contains("someday",StringComparison.CurrentCultureIgnoreCase))
+                    continue;
+                string name = (string)activity.GetProperty("Subject", String.Empty);
+                Group group = _timelineEntityFactory.Create<Group>(timeline);
+                group.Name = name;
+
+                Activity trackedActivity = _timelineEntityFactory.Create<Activity>(timeline);
+                trackedActivity.StartTime = activity.StartTime;
+                trackedActivity.EndTime = activity.EndTime;
+                trackedActivity.Group = group;
+                yield return trackedActivity;
+            }
         }
     }
 }

@@ -49,15 +49,15 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
                 var timelines = new List<Timeline> { timelinesWithTimestamps.Keys.First() };
                 try
                 {
-                var timeline = (ExchangeCalendarTimeline)timelines[0];
-                if (timeline.AccessToken != null)
-                    _credentials.SetGlobalCredentialsFromTimelineOptions(timeline);
+                    var timeline = (ExchangeCalendarTimeline)timelines[0];
+                    if (timeline.AccessToken != null)
+                        _credentials.SetGlobalCredentialsFromTimelineOptions(timeline);
 
-                var timelineDataSource = new ClientPluginDataSource();
-                timelineDataSource.Put(fromLocalTime.GetSystemTimeTicks(), toLocalTime.GetSystemTimeTicks(),
-                    ExchangeCalendarImporter.GetEvents(timeline, () => _timelineEntityFactory.Create<Group>(timeline),
-                        () => _timelineEntityFactory.Create<Activity>(timeline), fromLocalTime, toLocalTime,
-                        _office365CalendarService, _iPE.Decrypt, _globalAppSettings.GetSnapshot().GetDayStartShift()));
+                    var timelineDataSource = new ClientPluginDataSource();
+                    timelineDataSource.Put(fromLocalTime.GetSystemTimeTicks(), toLocalTime.GetSystemTimeTicks(),
+                        ExchangeCalendarImporter.GetEvents(timeline, () => _timelineEntityFactory.Create<Group>(timeline),
+                            () => _timelineEntityFactory.Create<Activity>(timeline), fromLocalTime, toLocalTime,
+                            _office365CalendarService, _iPE.Decrypt, _globalAppSettings.GetSnapshot().GetDayStartShift()));
                     Activity[] activities = timelineDataSource
                         .GetCachedActivities(
                             fromLocalTime.GetSystemTimeTicks(),
@@ -99,7 +99,7 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
                     );
                     allLoadResults[timelines[0]] = loadResult;
                     
-                onLoadComplete(allLoadResults, null);
+                    onLoadComplete(allLoadResults, null);
                 }
                 catch (Exception e)
                 {
