@@ -12,7 +12,8 @@ public class OutlookCalendarTests
         Assert.IsType<OutlookCalendarDayViewLoader>(host.SourceTypes.DayViewLoaders[OutlookCalendarPlugin.TimelineTypeName]);
         var timeline = host.Timeline(OutlookCalendarPlugin.TimelineTypeName, ("OutlookCalendars", new List<OutlookCalendar> { new() { Name = "Calendar" } }));
 
-        Assert.StartsWith("error: ", host.Day(timeline, "2026-12-14"));
+        // No Outlook is registered here: the importer's fallback creates the instance from a null type.
+        Assert.Equal($"error: {new ArgumentNullException("type").Message}", host.Day(timeline, "2026-12-14").TrimEnd());
     }
 
     [Fact]

@@ -5,27 +5,27 @@ using Finkit.ManicTime.Plugins.Activities;
 namespace ClientPlugins.Timelines
 {
     /// <summary>
-    /// Process-wide store of imported activities. What is put in for a range replaces what the store held
+    /// Store of the activities that one caller imported. What is put in for a range replaces what the store held
     /// in that range; reads return the activities overlapping a range, in system time ticks.
     /// </summary>
     public class ClientPluginDataSource
     {
-        private static readonly List<Activity> Activities = new List<Activity>();
+        private readonly List<Activity> _activities = new List<Activity>();
 
         public void Put(long fromTicks, long toTicks, IEnumerable<Activity> activities)
         {
-            lock (Activities)
+            lock (_activities)
             {
-                Activities.RemoveAll(a => Overlaps(a, fromTicks, toTicks));
-                Activities.AddRange(activities);
+                _activities.RemoveAll(a => Overlaps(a, fromTicks, toTicks));
+                _activities.AddRange(activities);
             }
         }
 
         public IEnumerable<Activity> GetCachedActivities(long fromTicks, long toTicks)
         {
-            lock (Activities)
+            lock (_activities)
             {
-                return Activities.Where(a => Overlaps(a, fromTicks, toTicks)).ToArray();
+                return _activities.Where(a => Overlaps(a, fromTicks, toTicks)).ToArray();
             }
         }
 
