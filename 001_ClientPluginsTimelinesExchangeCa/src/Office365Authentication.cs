@@ -67,6 +67,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 }
 
                 ApplicationLog.WriteError(e);
+                throw;
             }
         }
 
