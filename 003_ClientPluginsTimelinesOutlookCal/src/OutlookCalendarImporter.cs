@@ -93,8 +93,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     var groups = new Dictionary<string, Group>();
                     while (outlookEvents != null)
                     {
-                        var startTime = (DateTime)InvokeMemberEx(outlookEvents, "StartUTC", BindingFlags.GetProperty);
-                        var endTime = (DateTime)InvokeMemberEx(outlookEvents, "EndUTC", BindingFlags.GetProperty);
+                        var startTime = ((DateTime)InvokeMemberEx(outlookEvents, "StartUTC", BindingFlags.GetProperty)).ToLocalTime();
+                        var endTime = ((DateTime)InvokeMemberEx(outlookEvents, "EndUTC", BindingFlags.GetProperty)).ToLocalTime();
                         var isAllDayEvent = (bool)InvokeMemberEx(outlookEvents, "AllDayEvent", BindingFlags.GetProperty);
 
                         if ((!isAllDayEvent && startTime <= to && endTime >= from && startTime < endTime) ||
@@ -215,7 +215,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             {
                 try
                 {
-                    object folderType = InvokeMemberEx(folderObject, "class", BindingFlags.GetProperty);
+                    object folderType = InvokeMemberEx(folderObject, "DefaultItemType", BindingFlags.GetProperty);
                     object folderName = InvokeMemberEx(folderObject, "Name", BindingFlags.GetProperty);
 
                     switch ((int)folderType)
