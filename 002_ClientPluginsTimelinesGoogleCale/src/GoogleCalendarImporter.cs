@@ -22,8 +22,8 @@ public class GoogleCalendarImporter(GoogleCalendarService googleCalendarService,
         {
             var group = createGroup();
             group.SourceId = g.Id;
-            group.DisplayKey = group.DisplayName;
             group.DisplayName = g.Title;
+            group.DisplayKey = group.DisplayName;
             group.Color = g.Color;
             var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
             return g.CalendarEvents.Where(a =>

@@ -13,7 +13,7 @@ public class RequiredValidationRule : ValidationRule
 			value = string.Empty;
 
 		if (value.ToString()!.Length <= 3)
-			result = new ValidationResult(true, "Wrong IP Address");
+			result = new ValidationResult(false, "Wrong IP Address");
 
 		return result;
 	}

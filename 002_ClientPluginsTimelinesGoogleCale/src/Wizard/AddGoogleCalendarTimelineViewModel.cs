@@ -130,13 +130,21 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             {
 
                 Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current[Strings.GetString(8538)] : State.EditedTimeline.DisplayName;
-                await GetCalendarListAsync();
+                try
+                {
+                    await GetCalendarListAsync();
+                }
+                catch (Exception ex)
+                {
+                    Error = ex;
+                }
             }
             AuthorizeCommand.CanExecute = !edit;
         }
 
         private async void Authorize()
         {
+            Error = null;
             try
             {
                 IsRefreshing = true;
@@ -231,7 +239,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 : Translation.Current[Strings.GetString(9488)];
             currentTimeline.UpdateInterval = TimeSpan.FromMinutes(IntLookup.GetInt(6));
 
-            var calendarList = CalendarList.Where(x => x.IsChecked).ToArray();
+            var calendarList = (CalendarList ?? Array.Empty<GoogleCalendarListItem>()).Where(x => x.IsChecked).ToArray();
             if (!calendarList.Any())
             {
                 Error = new ArgumentException(Strings.GetString(9597));
