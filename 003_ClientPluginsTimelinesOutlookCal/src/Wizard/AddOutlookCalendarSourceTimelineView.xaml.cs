@@ -1,47 +1,22 @@
-using Finkit.ManicTime.Client.Main.Views;
-using System.ComponentModel;
-using System.Runtime.CompilerServices;
+using Finkit.ManicTime.Client.Picker;
+using Finkit.ManicTime.Client.Views;
+using System.Windows;
+using System.Windows.Input;
 
 namespace ClientPlugins.Timelines.OutlookCalendar.Wizard;
 
-public partial class AddOutlookCalendarSourceTimelineView
+public partial class AddOutlookCalendarSourceTimelineView : WizardView
 {
-}
-
-public class OutlookCalendarModelItem : INotifyPropertyChanged
-{
-    private bool _isChecked;
-
-    public bool IsChecked
+    public AddOutlookCalendarSourceTimelineView()
     {
-        get => _isChecked;
-        set
+        InitializeComponent();
+    }
+
+    private void PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    {
+        if (e.Key == Key.Space)
         {
-            if (_isChecked == value)
-                return;
-            _isChecked = value;
-            OnPropertyChanged(nameof(IsChecked));
+            e.Handled = !HelperMethods.IsNumeric(e.Key);
         }
     }
-
-    private OutlookCalendarFolder _outlookCalendarFolder;
-
-    public OutlookCalendarFolder OutlookCalendarFolder
-    {
-        get => _outlookCalendarFolder;
-        set
-        {
-            if (_outlookCalendarFolder == value)
-                return;
-            _outlookCalendarFolder = value;
-            OnPropertyChanged(nameof(OutlookCalendarFolder));
-        }
-    }
-
-    protected void OnPropertyChanged(string propertyName)
-    {
-        PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
-    }
-
-    public event PropertyChangedEventHandler PropertyChanged = (o, e) => { };
 }
