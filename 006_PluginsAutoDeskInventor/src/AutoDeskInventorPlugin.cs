@@ -29,7 +29,7 @@ public class InventorRetriever : DocumentRetreiverBase
         return string.Equals(application.ProcessName, "INVENTOR", StringComparison.OrdinalIgnoreCase);
     }
 
-    private readonly Dictionary<string, DocumentInfo> _invApplications = new Dictionary<string, DocumentInfo>();
+    private readonly Dictionary<string, DocumentInfo> _cache = new Dictionary<string, DocumentInfo>();
 
     protected override DocumentInfo? GetDocumentInfo(ApplicationInfo application)
     {
@@ -39,20 +39,18 @@ public class InventorRetriever : DocumentRetreiverBase
             var info = GetActiveDocumentFromApplication();
             if (info != null)
             {
-                _invApplications[window] = info;
+                _cache[window] = info;
             }
             return info;
         }
         catch (COMException e) when ((uint)e.ErrorCode == RpcServerCallRetryLater)
         {
-            return _invApplications.GetValueOrDefault(window);
+            return _cache.GetValueOrDefault(window);
         }
     }
 
     private DocumentInfo? GetActiveDocumentFromApplication()
     {
-        DocumentInfo? result = default;
-
         dynamic? inventor = null;
 
         try
@@ -63,20 +61,18 @@ public class InventorRetriever : DocumentRetreiverBase
 
             if (string.IsNullOrEmpty(path)) return null;
 
-            result = new DocumentInfo()
+            return new DocumentInfo()
             {
                 DocumentGroupName = Path.GetFileNameWithoutExtension(path),
                 DocumentName = path,
                 DocumentType = "Inventor Document"
             };
-
-            return result;
         }
         finally
         {
             if(inventor != null)
             {
-                System.Runtime.InteropServices.Marshal.FinalReleaseComObject(inventor);
+                Marshal.FinalReleaseComObject(inventor);
             }
         }
     }

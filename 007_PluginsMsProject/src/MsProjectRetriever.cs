@@ -23,28 +23,28 @@ public class MsProjectRetriever : DocumentRetreiverBase
         var window = application.WindowHandle.ToString();
         try
         {
-            var info = FindAndAddDocumentByHandle();
+            var info = GetActiveDocumentInfo();
             if (info != null)
             {
-                _hash[window] = info;
+                _cache[window] = info;
             }
             return info;
         }
         catch (COMException e) when ((uint)e.ErrorCode == RPC_E_SERVERCALL_RETRYLATER)
         {
-            return _hash.GetValueOrDefault(window);
+            return _cache.GetValueOrDefault(window);
         }
     }
 
-    private DocumentInfo? FindAndAddDocumentByHandle()
+    private DocumentInfo? GetActiveDocumentInfo()
     {
         DocumentInfo documentInfo;
         dynamic? applicationObject = null;
         try
         {
             applicationObject = MarshalEx.GetActiveObject("MSProject.Application");
-            dynamic document = ReflectionDynamicWrapperExtension.DynamicWrap(applicationObject).ActiveProject;
-            dynamic fullName = ReflectionDynamicWrapperExtension.DynamicWrap(document).FullName;
+            dynamic document = ReflectionDynamicWrapperExtension.AsDynamic(applicationObject).ActiveProject;
+            dynamic fullName = ReflectionDynamicWrapperExtension.AsDynamic(document).FullName;
             if (string.IsNullOrEmpty(fullName))
             {
                 return null;
@@ -62,5 +62,5 @@ public class MsProjectRetriever : DocumentRetreiverBase
         }
     }
 
-    private readonly Dictionary<string, DocumentInfo> _hash = new Dictionary<string, DocumentInfo>();
+    private readonly Dictionary<string, DocumentInfo> _cache = new Dictionary<string, DocumentInfo>();
 }

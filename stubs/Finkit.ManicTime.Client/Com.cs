@@ -30,8 +30,6 @@ namespace Finkit.ManicTime.Common.Win32.COM
     {
         public static dynamic AsDynamic(object target) => new ReflectionDynamicWrapper(target);
 
-        public static dynamic DynamicWrap(object target) => new ReflectionDynamicWrapper(target);
-
         /// <summary>Reaches the wrapped object's members by name through late binding.</summary>
         private sealed class ReflectionDynamicWrapper(object target) : DynamicObject
         {
