@@ -6,7 +6,6 @@ using WebSocketSharp.Server;
 using System.IO;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Logging;
-using TimerElapsedEventHandler = System.Timers.ElapsedEventHandler;
 
 
 namespace Plugins.Socket;
@@ -33,7 +32,7 @@ public partial class DocumentSocketServer
 
     public DocumentSocketServer()
     {
-        int? cachePlaces = null;
+        int? cacheCapacity = null;
         TimeSpan? cacheTime = TimeSpan.FromMinutes(1);
         port = 59845;
         var timer = new System.Timers.Timer()
@@ -43,18 +42,18 @@ public partial class DocumentSocketServer
         };
         timer.Elapsed += OnTimedEvent;
         timer.Start();
-        DocumentCacheByProcessName = new LruCache<string, BrowserMessage>(cachePlaces, cacheTime, null, null, null, false);
-        DocumentCacheById = new LruCache<int?, BrowserMessage>(cachePlaces, cacheTime, null, null, null, false);
+        DocumentCacheByProcessName = new LruCache<string, BrowserMessage>(cacheCapacity, cacheTime, null, null, null, false);
+        DocumentCacheById = new LruCache<int?, BrowserMessage>(cacheCapacity, cacheTime, null, null, null, false);
         Clear();
     }
 
     public static DocumentInfo GetDocument(string processName, int? processId)
     {
-        var x = GetDocumentInternal(processName, processId);
-        if (x == null)
+        var message = GetDocumentInternal(processName, processId);
+        if (message == null)
             return null;
 
-        return ConvertToDocumentInfo(x);
+        return ConvertToDocumentInfo(message);
 
     }
     private static DocumentInfo ConvertToDocumentInfo(BrowserMessage value)
@@ -65,13 +64,12 @@ public partial class DocumentSocketServer
         var type = value.DocumentType;
         var name = value.DocumentName;
         if (name == null) { name = PrepareDocumentName(value.Document, type); }
-        var nameValue = name;
-        if (nameValue == null)
+        if (name == null)
             return null;
 
         var group = value.DocumentGroup;
         if (group == null)
-            group = PrepareDocumentGroup(nameValue, type);
+            group = PrepareDocumentGroup(name, type);
 
         return new DocumentInfo
         {
@@ -88,9 +86,9 @@ public partial class DocumentSocketServer
         return ConvertToDocumentInfo(value);
     }
 
-    private static string PrepareDocumentName(string document, string mask)
+    private static string PrepareDocumentName(string document, string documentType)
     {
-        if (mask == "Url")
+        if (documentType == "Url")
         {
             var url = UriParserHelper.TryParse(document);
             if (url == null)
@@ -103,9 +101,9 @@ public partial class DocumentSocketServer
             return document;
         }
     }
-    private static string PrepareDocumentGroup(string name, string mask)
+    private static string PrepareDocumentGroup(string name, string documentType)
     {
-        if (mask == "Url" || mask == "DevUrl")
+        if (documentType == "Url" || documentType == "DevUrl")
         {
             var uri = UriParserHelper.TryParse(name);
             if (uri == null)
@@ -133,10 +131,10 @@ public partial class DocumentSocketServer
         var documentMessage = DocumentCacheById.GetValueOrDefault(processId);
         if (documentMessage == null)
         {
-            var dicProcessNames = _mapProcessNames.GetValueOrDefault(processName.ToLower());
-            var processNameDicResult = dicProcessNames?.ToLower();
-            if (processNameDicResult == null) { processNameDicResult = processName.ToLower(); }
-            documentMessage = DocumentCacheByProcessName.GetValueOrDefault(processNameDicResult);
+            var mappedProcessName = _mapProcessNames.GetValueOrDefault(processName.ToLower());
+            var cacheKey = mappedProcessName?.ToLower();
+            if (cacheKey == null) { cacheKey = processName.ToLower(); }
+            documentMessage = DocumentCacheByProcessName.GetValueOrDefault(cacheKey);
         }
         return documentMessage;
     }

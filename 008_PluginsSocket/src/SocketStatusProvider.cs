@@ -6,13 +6,13 @@ namespace Plugins.Socket
 {
     [ApplicationStatusProvider(ApplicationStatusPriority = ApplicationStatusPriority.TitleProvider)]
 
-    public class SocketStatusProvider() : IApplicationStatusProvider
+    public class SocketStatusProvider : IApplicationStatusProvider
     {
         public ApplicationStatus? GetApplicationStatus(ActiveProcess process, IntPtr windowHandle)
         {
             ApplicationStatus? result;
-            var document = DocumentSocketServer.IsPrivate(process.ProcessName, process.ProcessId);
-            if (document != null) { result = document == true ? ApplicationStatus.PrivateWindow : ApplicationStatus.RegularWindow; }
+            var isPrivate = DocumentSocketServer.IsPrivate(process.ProcessName, process.ProcessId);
+            if (isPrivate != null) { result = isPrivate == true ? ApplicationStatus.PrivateWindow : ApplicationStatus.RegularWindow; }
             else { result = null; }
             return result;
         }
