@@ -94,7 +94,7 @@ namespace Plugins.CustomTitle
                         watchedPath,
                         StringComparison.OrdinalIgnoreCase) == 0)
                 {
-                    Changed_(this, EventArgs.Empty);
+                    RaiseChanged(this, EventArgs.Empty);
                 }
             }
         }
@@ -110,7 +110,7 @@ namespace Plugins.CustomTitle
                     StringComparison.OrdinalIgnoreCase) == 0
                 && File.Exists(Path.Combine(eventArgs.FullPath, watchedFileName)))
             {
-                Changed_(this, EventArgs.Empty);
+                RaiseChanged(this, EventArgs.Empty);
             }
             else if (string.Compare(
                          eventArgs.FullPath,
@@ -118,18 +118,18 @@ namespace Plugins.CustomTitle
                          StringComparison.OrdinalIgnoreCase) == 0
                      && File.Exists(Path.Combine(eventArgs.FullPath, watchedFileName)))
             {
-                Changed_(this, EventArgs.Empty);
+                RaiseChanged(this, EventArgs.Empty);
             }
             else if (string.Compare(
                          eventArgs.OldFullPath,
                          watchedPath,
                          StringComparison.OrdinalIgnoreCase) == 0)
             {
-                Changed_(this, EventArgs.Empty);
+                RaiseChanged(this, EventArgs.Empty);
             }
         }
 
-        private void Changed_(
+        private void RaiseChanged(
             object sender,
             EventArgs eventArgs)
         {

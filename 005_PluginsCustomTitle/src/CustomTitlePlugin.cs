@@ -31,20 +31,20 @@ public class CustomTitlePlugin: IDisposable
 
     private void HandleAppSettingsChanged(IGlobalAppSettingsSnapshot appSettings)
     {
-        var plugin = appSettings.Get<bool?>(Resource.IsEnabledSettingsKey);
-        _jumpListRecentFileRetriever.SetIsEnabled(plugin ?? false);
+        var isEnabled = appSettings.Get<bool?>(Resource.IsEnabledSettingsKey);
+        _jumpListRecentFileRetriever.SetIsEnabled(isEnabled ?? false);
     }
     
 
-    private void ProcessGlobalRulesFile(string gloalRulesFilePath,string localRulesFilePath)
+    private void ProcessGlobalRulesFile(string globalRulesFilePath,string localRulesFilePath)
     {
         try
         {
-            if (File.Exists(gloalRulesFilePath))
+            if (File.Exists(globalRulesFilePath))
             {
-                if (File.ReadAllText(gloalRulesFilePath) == Resource.LocalizedString)
+                if (File.ReadAllText(globalRulesFilePath) == Resource.VisualStudioProjectSetting)
                 {
-                    File.Delete(gloalRulesFilePath);
+                    File.Delete(globalRulesFilePath);
                     return;
                 }
 
@@ -52,15 +52,15 @@ public class CustomTitlePlugin: IDisposable
                     if (!File.Exists(localRulesFilePath))
                     {
                         EnsureDirectoryExists(localRulesFilePath);
-                        File.Move(gloalRulesFilePath, localRulesFilePath);
+                        File.Move(globalRulesFilePath, localRulesFilePath);
 
                     }
                     else
                     {
-                        if (File.ReadAllText(localRulesFilePath) == Resource.LocalizedString)
+                        if (File.ReadAllText(localRulesFilePath) == Resource.VisualStudioProjectSetting)
                         {
                             File.Delete(localRulesFilePath);
-                            File.Move(gloalRulesFilePath, localRulesFilePath);
+                            File.Move(globalRulesFilePath, localRulesFilePath);
                         }
                     }
                 }
@@ -80,7 +80,7 @@ public class CustomTitlePlugin: IDisposable
             if (!File.Exists(localRulesFile))
             {
                 EnsureDirectoryExists(localRulesFile);
-                File.WriteAllText(localRulesFile,Resource.LocalizedString);
+                File.WriteAllText(localRulesFile,Resource.VisualStudioProjectSetting);
                 ApplicationLog.WriteInfo("Created {path}",localRulesFile);
             }
         }

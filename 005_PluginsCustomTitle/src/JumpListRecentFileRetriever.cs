@@ -93,15 +93,15 @@ namespace Plugins.CustomTitle
             return GetMostRecentAutomaticDestinationFile(basedOnFullPath);
         }
 
-        private AutomaticDestinationWithTimestamp GetAssociatedAutomaticDestination(int jumpListFileHashCode)
+        private AutomaticDestinationWithTimestamp GetAssociatedAutomaticDestination(int processId)
         {
-            var fullPath = _jumpListFiles.GetValueOrDefault(jumpListFileHashCode);
-            return fullPath == null ? null : _autoDestinations.GetValueOrDefault(fullPath);
+            var appId = _jumpListFiles.GetValueOrDefault(processId);
+            return appId == null ? null : _autoDestinations.GetValueOrDefault(appId);
         }
 
-        private (string? appId, string? fullPath, DateTimeOffset? timestamp) GetFirstDocumentFromAutomaticDestinations(string basedOnFullPath, params AutomaticDestinationWithTimestamp[] automaticDestinationPair)
+        private (string? appId, string? fullPath, DateTimeOffset? timestamp) GetFirstDocumentFromAutomaticDestinations(string basedOnFullPath, params AutomaticDestinationWithTimestamp[] automaticDestinations)
         {
-            var matches = automaticDestinationPair
+            var matches = automaticDestinations
                 .SelectMany(p => p.AutomaticDestination.DestListEntries.Select(dest => new { dest, p.AutomaticDestination.AppId.AppId }))
                 .Where(x => x.dest.Path.Contains(basedOnFullPath, StringComparison.OrdinalIgnoreCase))
                 .Select(x =>
@@ -222,8 +222,7 @@ namespace Plugins.CustomTitle
                 .Select(x => DestinationFile.FromPath(x.FullName, x.LastWriteTime));
 
             var filtered = filesWithModifiedDate.Where(x => x.LastWriteTime > Clock.System.DateTimeToday().Subtract(IgnoreOlderThan) && !IgnoredExtensions.Contains(x.AppId));
-            var filesWithModifiedDateArray = filtered.ToArray();
-            return filesWithModifiedDateArray;
+            return filtered.ToArray();
         }
     }
 

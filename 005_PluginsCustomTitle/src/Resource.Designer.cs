@@ -36,7 +36,7 @@ namespace Plugins.CustomTitle {
         /// <summary>
         ///   Looks up a localized string similar to Set title for Visual Studio to show the current project. You need to restart all instances of Visual Studio for this to take effect..
         /// </summary>
-        internal static string LocalizedString {
+        internal static string VisualStudioProjectSetting {
             get {
                 return Resources.GetString("VisualStudioProjectSetting", resourceCulture);
             }
