@@ -21,20 +21,20 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
     private readonly ITimelineEntityFactory _timelineEntityFactory;
     private readonly Office365Credentials _credentials;
     private readonly Office365CalendarService _office365CalendarService;
-    private readonly IPE _iPE;
+    private readonly IPE _ipe;
     private readonly GlobalAppSettings _globalAppSettings;
 
     public ExchangeCalendarActivityFetcher(
         ITimelineEntityFactory timelineEntityFactory,
         Office365Credentials credentials,
-        Office365CalendarService office365CalenderService,
-        IPE iIpe,
+        Office365CalendarService office365CalendarService,
+        IPE ipe,
         GlobalAppSettings globalAppSettings
     )
     {
         _timelineEntityFactory = timelineEntityFactory;
-        _office365CalendarService = office365CalenderService;
-        _iPE = iIpe;
+        _office365CalendarService = office365CalendarService;
+        _ipe = ipe;
         _globalAppSettings = globalAppSettings;
         _credentials = credentials;
     }
@@ -59,7 +59,7 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
             timelineDataSource.Put(from.GetSystemTimeTicks(), to.GetSystemTimeTicks(),
                 ExchangeCalendarImporter.GetEvents(exchangeTimeline, () => _timelineEntityFactory.Create<Group>(timeline),
                     () => _timelineEntityFactory.Create<Activity>(timeline), from, to,
-                    _office365CalendarService, _iPE.Decrypt, dayStartShift));
+                    _office365CalendarService, _ipe.Decrypt, dayStartShift));
             var activities = timelineDataSource
                 .GetCachedActivities(from.GetSystemTimeTicks(), to.GetSystemTimeTicks())
                 .OrderBy(a => a.EndTime);

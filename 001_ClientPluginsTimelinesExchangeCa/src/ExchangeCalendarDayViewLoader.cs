@@ -19,20 +19,20 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
     private readonly ITimelineEntityFactory _timelineEntityFactory;
     private readonly Office365Credentials _credentials;
     private readonly Office365CalendarService _office365CalendarService;
-    private readonly IPE _iPE;
+    private readonly IPE _ipe;
     private readonly GlobalAppSettings _globalAppSettings;
 
     public ExchangeCalendarDayViewLoader(
         ITimelineEntityFactory timelineEntityFactory,
         Office365Credentials credentials,
-        Office365CalendarService office365CalenderService,
-        IPE iIpe,
+        Office365CalendarService office365CalendarService,
+        IPE ipe,
         GlobalAppSettings globalAppSettings
     )
     {
         _timelineEntityFactory = timelineEntityFactory;
-        _office365CalendarService = office365CalenderService;
-        _iPE = iIpe;
+        _office365CalendarService = office365CalendarService;
+        _ipe = ipe;
         _globalAppSettings = globalAppSettings;
         _credentials = credentials;
     }
@@ -57,7 +57,7 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
                     timelineDataSource.Put(fromLocalTime.GetSystemTimeTicks(), toLocalTime.GetSystemTimeTicks(),
                         ExchangeCalendarImporter.GetEvents(timeline, () => _timelineEntityFactory.Create<Group>(timeline),
                             () => _timelineEntityFactory.Create<Activity>(timeline), fromLocalTime, toLocalTime,
-                            _office365CalendarService, _iPE.Decrypt, _globalAppSettings.GetSnapshot().GetDayStartShift()));
+                            _office365CalendarService, _ipe.Decrypt, _globalAppSettings.GetSnapshot().GetDayStartShift()));
                     Activity[] activities = timelineDataSource
                         .GetCachedActivities(
                             fromLocalTime.GetSystemTimeTicks(),

@@ -16,7 +16,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 {
     public static class ExchangeCalendarImporter
     {
-        public static Activity[] GetEvents(ExchangeCalendarTimeline timeline, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, Office365CalendarService office365CalenderService, Func<string, string> decryptPassword, TimeSpan dayStartShift)
+        public static Activity[] GetEvents(ExchangeCalendarTimeline timeline, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, Office365CalendarService office365CalendarService, Func<string, string> decryptPassword, TimeSpan dayStartShift)
         {
             if (timeline.Properties.TryGetValue("Password", out var encryptedPassword))
             {
@@ -35,10 +35,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             if (timeline.AccessToken != null)
             {
-                var calendarsWithItems = office365CalenderService
+                var calendarsWithItems = office365CalendarService
                     .GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline).ToArrayAsync()
                     .Result;
-                var office365TimeZone = office365CalenderService.GetTimezoneSetting(timeline).Result;
+                var office365TimeZone = office365CalendarService.GetTimezoneSetting(timeline).Result;
                 var emptyFilter = timeline.SelectedCalendars.IsNullOrEmpty();
                 return ParseOffice365CalendarItems(getNewActivity, getNewGroup, calendarsWithItems, from, to,
                     dayStartShift, office365TimeZone, emptyFilter);

@@ -10,7 +10,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     public class Office365Authentication
     {
         private readonly Office365Credentials globalCredentials;
-        private byte[] serializeTokenCache;
+        private byte[] serializedTokenCache;
         private const string SerializedTokenCacheFormat = "MsalV3";
 
         public Office365Authentication(Office365Credentials globalCredentials)
@@ -29,14 +29,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             var authResult = await app.AcquireTokenInteractive(AuthenticationConstants.GraphScopes)
                 .ExecuteAsync(cancellationToken);
 
-            globalCredentials.SetGlobalCredentials(authResult, serializeTokenCache, SerializedTokenCacheFormat);
+            globalCredentials.SetGlobalCredentials(authResult, serializedTokenCache, SerializedTokenCacheFormat);
         }
 
         public async Task RefreshTokenSilentlyAsync(bool shouldAuthenticate, CancellationToken cancellationToken)
         {
             try
             {
-                serializeTokenCache = globalCredentials.SerializedTokenCache;
+                serializedTokenCache = globalCredentials.SerializedTokenCache;
 
                 if (shouldAuthenticate)
                 {
@@ -56,7 +56,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     )
                     .ExecuteAsync();
 
-                globalCredentials.SetGlobalCredentials(authResult, serializeTokenCache, SerializedTokenCacheFormat);
+                globalCredentials.SetGlobalCredentials(authResult, serializedTokenCache, SerializedTokenCacheFormat);
             }
             catch (Exception e)
             {
@@ -73,21 +73,21 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         private void TokenCacheBeforeAccess(TokenCacheNotificationArgs args)
         {
-            if (serializeTokenCache == null)
+            if (serializedTokenCache == null)
             {
                 return;
             }
 
             try
             {
-                args.TokenCache.DeserializeMsalV3(serializeTokenCache, false);
+                args.TokenCache.DeserializeMsalV3(serializedTokenCache, false);
             }
             catch (Exception e)
             {
                 ApplicationLog.WriteError(e);
                 try
                 {
-                    args.TokenCache.DeserializeAdalV3(serializeTokenCache); // supporting old token cache data
+                    args.TokenCache.DeserializeAdalV3(serializedTokenCache); // supporting old token cache data
                 }
                 catch (Exception f)
                 {
@@ -103,7 +103,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 return;
             }
 
-            serializeTokenCache = args.TokenCache.SerializeMsalV3();
+            serializedTokenCache = args.TokenCache.SerializeMsalV3();
         }
     }
 }

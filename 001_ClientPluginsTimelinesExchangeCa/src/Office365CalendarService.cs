@@ -21,13 +21,13 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private readonly DataAccessApi _dataAccessApi;
 
         public Office365CalendarService(
-            Office365Credentials globCredentials,
+            Office365Credentials credentials,
             Office365Authentication authentication,
             TimelinesMessageClient timelinesMessageClient,
             DataAccessApi dataAccessApi
         )
         {
-            _credentials = globCredentials;
+            _credentials = credentials;
             _authentication = authentication;
             _timelinesMessageClient = timelinesMessageClient;
             _dataAccessApi = dataAccessApi;

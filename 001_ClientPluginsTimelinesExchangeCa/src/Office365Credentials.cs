@@ -18,10 +18,10 @@ public class Office365Credentials
 	public Office365Credentials( DateTimeOffset validUntilUtc, string accessToken,
 		string email, byte[] serializedTokenCache)
 	{
-		            ValidUntilUtc = validUntilUtc;
-            Email = email;
-            AccessToken = accessToken;
-            SerializedTokenCache = serializedTokenCache;
+		ValidUntilUtc = validUntilUtc;
+		Email = email;
+		AccessToken = accessToken;
+		SerializedTokenCache = serializedTokenCache;
 	}
 
 	public Office365Credentials()

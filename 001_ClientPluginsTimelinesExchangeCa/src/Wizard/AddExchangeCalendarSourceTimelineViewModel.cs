@@ -176,12 +176,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         }
 
         public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory,
-            Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalenderService)
+            Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalendarService)
         {
             _timelineFactory = timelineFactory;
             _office365Credentials = credentials;
             _office365Authentication = authentication;
-            _office365CalendarService = office365CalenderService;
+            _office365CalendarService = office365CalendarService;
 
             Name = Translation.Current["Exchange Calendar"];
             Title = Translation.Current["Exchange Calendar"];
