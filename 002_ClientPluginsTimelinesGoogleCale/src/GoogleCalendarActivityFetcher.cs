@@ -28,7 +28,7 @@ public class GoogleCalendarActivityFetcher : IActivityFetcher
 
     public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, DefaultNodeBehavior defaultNodeBehavior)
     {
-        var plugin = globalAppSettings.GetSnapshot().GetDayStartShift();
+        var dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
         for (var date = endDate; date >= startDate; date--)
         {
             var events = googleCalendarImporter.GetEvents(
@@ -36,8 +36,8 @@ public class GoogleCalendarActivityFetcher : IActivityFetcher
                 () => timelineEntityFactory.Create<Group>(timeline),
                 () => timelineEntityFactory.Create<Activity>(timeline),
                 ((GoogleCalendarTimeline) timeline).CalendarsToShow,
-                date.AsStartDateTime((TimeSpan)plugin),
-                date.AsEndDateTime((TimeSpan)plugin)
+                date.AsStartDateTime(dayStartShift),
+                date.AsEndDateTime(dayStartShift)
             );
             foreach (var evt in events.OrderByDescending(a => a.EndTime)) yield return evt;
         }

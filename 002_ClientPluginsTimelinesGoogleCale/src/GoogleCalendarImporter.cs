@@ -29,11 +29,9 @@ public class GoogleCalendarImporter(GoogleCalendarService googleCalendarService,
             return g.CalendarEvents.Where(a =>
             {
                 if (!a.IsAllDay) return true;
-                var startTime = a.StartTime;
-                if (DateTimeHelper.FromUnshiftedDateTime(startTime.DateTime) > from.AsStartDate((TimeSpan)dayStartShift))
+                if (DateTimeHelper.FromUnshiftedDateTime(a.StartTime.DateTime) > from.AsStartDate(dayStartShift))
                     return false;
-                var endTime = a.EndTime;
-                return DateTimeHelper.FromUnshiftedDateTime(endTime.DateTime) >= to.AsStartDate((TimeSpan)dayStartShift);
+                return DateTimeHelper.FromUnshiftedDateTime(a.EndTime.DateTime) >= to.AsStartDate(dayStartShift);
             }).Select(a => 
             {
                 var activity = createActivity();

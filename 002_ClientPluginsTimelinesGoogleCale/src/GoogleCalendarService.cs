@@ -88,7 +88,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         {
             var service = await GetCalendarService(timelineKey).ConfigureAwait(false);
             var allCalendars = await GoogleApiService.GetCalendarListAsync(service);
-            return allCalendars.Items.Select(GoogleCalendarListItem).ToArray();
+            return allCalendars.Items.Select(ToCalendarListItem).ToArray();
         }
 
         private async Task UpdateColors(string timelineKey)
@@ -123,7 +123,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         /// <summary>
         /// Every calendar starts checked, so all are shown until the user clears them.
         /// </summary>
-        private GoogleCalendarListItem GoogleCalendarListItem(CalendarListEntry item)
+        private GoogleCalendarListItem ToCalendarListItem(CalendarListEntry item)
         {
             return new GoogleCalendarListItem()
             {
