@@ -52,12 +52,12 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 var session = InvokeMemberEx(outlook, "Session", BindingFlags.GetProperty);
                 var activities = new List<Activity>();
                 var outlookGroups = new OutlookGroups();
-                var ol = InvokeMemberEx(outlook, "GetNamespace", BindingFlags.InvokeMethod, "MAPI");
+                var mapiNamespace = InvokeMemberEx(outlook, "GetNamespace", BindingFlags.InvokeMethod, "MAPI");
 
 
                 try
                 {
-                    var categories = (System.Collections.IEnumerable)InvokeMemberEx(ol, "Categories", BindingFlags.GetProperty);
+                    var categories = (System.Collections.IEnumerable)InvokeMemberEx(mapiNamespace, "Categories", BindingFlags.GetProperty);
                     foreach (var category in categories)
                     {
                         var group = getNewGroup();
@@ -67,68 +67,66 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         group.SourceId = group.DisplayName;
                         outlookGroups.Add(group);
                     }
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(categories);
+                    Marshal.ReleaseComObject(categories);
                 }
                 catch (COMException)
                 {
                 }
-                string restrictFilterFormat = "[Start] <= \"" + to.ToString("g") + "\" AND [End] >= \"" + from.ToString("g") + "\"";
+                string restrictFilter = "[Start] <= \"" + to.ToString("g") + "\" AND [End] >= \"" + from.ToString("g") + "\"";
                 foreach (var outlookCalendar in outlookCalendars)
                 {
                     var calendar = outlookCalendar.OutlookCalendarId == null
-                        ? InvokeMemberEx(ol, "GetDefaultFolder", BindingFlags.InvokeMethod, 9)
+                        ? InvokeMemberEx(mapiNamespace, "GetDefaultFolder", BindingFlags.InvokeMethod, 9)
                         : InvokeMemberEx(session, "GetFolderFromID", BindingFlags.InvokeMethod, outlookCalendar.OutlookCalendarId);
-                    var defaultGroup = InvokeMemberEx(calendar, "Items", BindingFlags.InvokeMethod);
-                    Group calendarGroup;
-                    calendarGroup = getNewGroup();
+                    var calendarItems = InvokeMemberEx(calendar, "Items", BindingFlags.InvokeMethod);
+                    var calendarGroup = getNewGroup();
                     calendarGroup.DisplayName = outlookCalendar.Name;
                     calendarGroup.DisplayKey = calendarGroup.DisplayName;
                     calendarGroup.Color = outlookCalendar.Color;
                     calendarGroup.SourceId = outlookCalendar.OutlookCalendarId;
                     outlookGroups.SetDefaultGroup(calendarGroup);
-                    InvokeMemberEx(defaultGroup, "Sort", BindingFlags.InvokeMethod, "Start", false);
-                    InvokeMemberEx(defaultGroup, "IncludeRecurrences", BindingFlags.SetProperty, true);
-                    var restrictedSort = InvokeMemberEx(defaultGroup, "Restrict", BindingFlags.InvokeMethod, restrictFilterFormat);
-                    var outlookEvents = InvokeMemberEx(restrictedSort, "GetFirst", BindingFlags.InvokeMethod);
+                    InvokeMemberEx(calendarItems, "Sort", BindingFlags.InvokeMethod, "Start", false);
+                    InvokeMemberEx(calendarItems, "IncludeRecurrences", BindingFlags.SetProperty, true);
+                    var restrictedItems = InvokeMemberEx(calendarItems, "Restrict", BindingFlags.InvokeMethod, restrictFilter);
+                    var outlookEvent = InvokeMemberEx(restrictedItems, "GetFirst", BindingFlags.InvokeMethod);
                     var groups = new Dictionary<string, Group>();
-                    while (outlookEvents != null)
+                    while (outlookEvent != null)
                     {
-                        var startTime = ((DateTime)InvokeMemberEx(outlookEvents, "StartUTC", BindingFlags.GetProperty)).ToLocalTime();
-                        var endTime = ((DateTime)InvokeMemberEx(outlookEvents, "EndUTC", BindingFlags.GetProperty)).ToLocalTime();
-                        var isAllDayEvent = (bool)InvokeMemberEx(outlookEvents, "AllDayEvent", BindingFlags.GetProperty);
+                        var startTime = ((DateTime)InvokeMemberEx(outlookEvent, "StartUTC", BindingFlags.GetProperty)).ToLocalTime();
+                        var endTime = ((DateTime)InvokeMemberEx(outlookEvent, "EndUTC", BindingFlags.GetProperty)).ToLocalTime();
+                        var isAllDayEvent = (bool)InvokeMemberEx(outlookEvent, "AllDayEvent", BindingFlags.GetProperty);
 
                         if ((!isAllDayEvent && startTime <= to && endTime >= from && startTime < endTime) ||
                             (isAllDayEvent && startTime.FromUnshiftedDateTime() <= from.AsStartDate(dayStartShift)))
                         {
-                            var eventTitle = InvokeMemberEx(outlookEvents, "Subject", BindingFlags.GetProperty).ToString();
+                            var eventTitle = InvokeMemberEx(outlookEvent, "Subject", BindingFlags.GetProperty).ToString();
 
-                            var eventCategory = InvokeMemberEx(outlookEvents, "Categories", BindingFlags.GetProperty).ToString();
-                            var location = InvokeMemberEx(outlookEvents, "Location", BindingFlags.GetProperty).ToString();
-                            var eventId = InvokeMemberEx(outlookEvents, "GlobalAppointmentID", BindingFlags.GetProperty).ToString();
-                            var eventDescription = InvokeMemberEx(outlookEvents, "Body", BindingFlags.GetProperty).ToString();
+                            var eventCategory = InvokeMemberEx(outlookEvent, "Categories", BindingFlags.GetProperty).ToString();
+                            var location = InvokeMemberEx(outlookEvent, "Location", BindingFlags.GetProperty).ToString();
+                            var eventId = InvokeMemberEx(outlookEvent, "GlobalAppointmentID", BindingFlags.GetProperty).ToString();
+                            var eventDescription = InvokeMemberEx(outlookEvent, "Body", BindingFlags.GetProperty).ToString();
                             var activity = getNewActivity();
                             activity.SourceId = eventId;
                             activity.DisplayName = eventTitle + (string.IsNullOrEmpty(location) ? "" : (" (" + location + ")"));
 
-                            var activityCategories = InvokeMemberEx(outlookEvents, "Categories", BindingFlags.GetProperty).ToString();
+                            var activityCategories = InvokeMemberEx(outlookEvent, "Categories", BindingFlags.GetProperty).ToString();
                             if (useCategories)
                             {
                                 activity.Group = outlookGroups.GetGroup(activityCategories);
                             }
                             else
                             {
-                                var categoryTitle = eventTitle;
-                                if (!groups.ContainsKey(categoryTitle.ToLower()))
+                                if (!groups.ContainsKey(eventTitle.ToLower()))
                                 {
                                     var newGroup = getNewGroup();
-                                    newGroup.DisplayName = categoryTitle;
+                                    newGroup.DisplayName = eventTitle;
                                     newGroup.DisplayKey = newGroup.DisplayName;
-                                    newGroup.Color = RandomColorGenerator.GetRandomColor(categoryTitle);
-                                    newGroup.SourceId = categoryTitle;
-                                    groups.Add(categoryTitle.ToLower(), newGroup);
+                                    newGroup.Color = RandomColorGenerator.GetRandomColor(eventTitle);
+                                    newGroup.SourceId = eventTitle;
+                                    groups.Add(eventTitle.ToLower(), newGroup);
                                 }
 
-                                activity.Group = groups[categoryTitle.ToLower()];
+                                activity.Group = groups[eventTitle.ToLower()];
                             }
 
                             var description = string.IsNullOrEmpty(eventCategory) && string.IsNullOrEmpty(eventDescription) ? "" :
@@ -139,29 +137,29 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                             if (isAllDayEvent)
                             {
-                                activity.StartTime = (DateTimeOffset)from;
-                                activity.EndTime = (DateTimeOffset)to;
+                                activity.StartTime = from;
+                                activity.EndTime = to;
                                 activity.IsActive = false;
                             }
                             else
                             {
-                                activity.StartTime = (DateTimeOffset)(from > startTime ? from : startTime);
-                                activity.EndTime = (DateTimeOffset)(to < endTime ? to : endTime);
+                                activity.StartTime = from > startTime ? from : startTime;
+                                activity.EndTime = to < endTime ? to : endTime;
                             }
 
                             activities.Add(activity);
                         }
 
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(outlookEvents);
-                        outlookEvents = InvokeMemberEx(restrictedSort, "GetNext", BindingFlags.InvokeMethod);
+                        Marshal.ReleaseComObject(outlookEvent);
+                        outlookEvent = InvokeMemberEx(restrictedItems, "GetNext", BindingFlags.InvokeMethod);
                     }
 
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(defaultGroup);
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(calendar);
+                    Marshal.ReleaseComObject(calendarItems);
+                    Marshal.ReleaseComObject(calendar);
                 }
 
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(ol);
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(session);
+                Marshal.ReleaseComObject(mapiNamespace);
+                Marshal.ReleaseComObject(session);
 
                 return activities.ToArray();
             }
@@ -169,7 +167,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             {
                 if (outlook != null)
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(outlook);
+                    Marshal.ReleaseComObject(outlook);
                 }
             }
         }
@@ -187,14 +185,14 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 }
 
                 outlook = Activator.CreateInstance(type);
-                object afs = InvokeMemberEx(outlook, "Session", BindingFlags.GetProperty);
-                object folders = InvokeMemberEx(afs, "Folders", BindingFlags.GetProperty);
+                object session = InvokeMemberEx(outlook, "Session", BindingFlags.GetProperty);
+                object folders = InvokeMemberEx(session, "Folders", BindingFlags.GetProperty);
 
                 var calendarFolders = new List<OutlookCalendarFolder>();
                 IterateFolders(calendarFolders, "", folders, 0);
 
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(afs);
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(folders);
+                Marshal.ReleaseComObject(session);
+                Marshal.ReleaseComObject(folders);
 
                 return calendarFolders;
             }
@@ -202,12 +200,12 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             {
                 if (outlook != null)
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(outlook);
+                    Marshal.ReleaseComObject(outlook);
                 }
             }
         }
 
-        private static void IterateFolders(List<OutlookCalendarFolder> calendarFolders, string appendMessage, object folder, int level)
+        private static void IterateFolders(List<OutlookCalendarFolder> calendarFolders, string parentName, object folder, int level)
         {
             object folderObject = InvokeMemberEx(folder, "GetFirst", BindingFlags.InvokeMethod);
 
@@ -224,8 +222,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             object id = InvokeMemberEx(folderObject, "EntryID", BindingFlags.GetProperty);
                             calendarFolders.Add(new OutlookCalendarFolder()
                             {
-                                Name = string.IsNullOrEmpty(appendMessage) ? folderName.ToString() :
-                                    appendMessage + " - " + (folderName == null ? null : folderName.ToString()),
+                                Name = string.IsNullOrEmpty(parentName) ? folderName.ToString() :
+                                    parentName + " - " + (folderName == null ? null : folderName.ToString()),
                                 Id = id.ToString()
                             });
                             break;
@@ -235,10 +233,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                     if ((int)folderType == 1 || level <= 1)
                     {
-                        IterateFolders(calendarFolders, string.IsNullOrEmpty(appendMessage) ? folderName.ToString() : appendMessage + " - " + (folderName == null ? null : folderName.ToString()), subFolders, level + 1);
+                        IterateFolders(calendarFolders, string.IsNullOrEmpty(parentName) ? folderName.ToString() : parentName + " - " + (folderName == null ? null : folderName.ToString()), subFolders, level + 1);
                     }
 
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(subFolders);
+                    Marshal.ReleaseComObject(subFolders);
                 }
                 catch (Exception ex)
                 {
@@ -246,7 +244,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 }
                 finally
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(folderObject);
+                    Marshal.ReleaseComObject(folderObject);
                     folderObject = InvokeMemberEx(folder, "GetNext", BindingFlags.InvokeMethod);
                 }
             }

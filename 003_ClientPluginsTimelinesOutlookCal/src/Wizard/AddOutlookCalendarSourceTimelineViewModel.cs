@@ -204,7 +204,7 @@ public class AddOutlookCalendarSourceTimelineViewModel : WizardModel<TimelineEdi
             editedTimeline.UpdateInterval = TimeSpan.FromSeconds(string.IsNullOrEmpty(UpdateInterval) ? 0 : int.Parse(UpdateInterval));
             editedTimeline.UseCategories = UseCategories;
             editedTimeline.OutlookCalendars = selectedCalendars;
-            var importedActivities = OutlookCalendarImporter.GetEvents(selectedCalendars, UseCategories, () => _timelineEntityFactory.Create<Group>(editedTimeline), () => _timelineEntityFactory.Create<Activity>(editedTimeline), Clock.Now().Date, Clock.Now().AddDays(0).Date, _globalAppSettings.GetSnapshot().GetDayStartShift());
+            var importedActivities = OutlookCalendarImporter.GetEvents(selectedCalendars, UseCategories, () => _timelineEntityFactory.Create<Group>(editedTimeline), () => _timelineEntityFactory.Create<Activity>(editedTimeline), Clock.Now().Date, Clock.Now().Date, _globalAppSettings.GetSnapshot().GetDayStartShift());
             editedTimeline.SourceAddress = "";
             if (State.EditedTimeline is null)
                 State.AddTimeline(editedTimeline);
