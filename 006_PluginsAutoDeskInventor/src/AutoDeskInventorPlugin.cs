@@ -22,7 +22,7 @@ public class AutoDeskInventorPluginServiceConfigurator : IServiceConfigurator
 [DocumentRetreiver(DocumentCacheOption = DocumentCacheOption.OnlyActiveDocument)]
 public class InventorRetriever : DocumentRetreiverBase
 {
-    private const uint RpcServerCallRetryLater = 2147549450u;
+    private const uint RpcServerCallRetryLater = 0x8001010A;
 
     protected override bool CheckForProcess(ApplicationInfo application)
     {

@@ -16,7 +16,7 @@ public class MsProjectRetriever : DocumentRetreiverBase
         return string.Equals(application.ProcessName, "WINPROJ", StringComparison.InvariantCultureIgnoreCase);
     }
 
-    private const uint RPC_E_SERVERCALL_RETRYLATER = 0x8001010A;
+    private const uint RpcServerCallRetryLater = 0x8001010A;
 
     protected override DocumentInfo? GetDocumentInfo(ApplicationInfo application)
     {
@@ -30,7 +30,7 @@ public class MsProjectRetriever : DocumentRetreiverBase
             }
             return info;
         }
-        catch (COMException e) when ((uint)e.ErrorCode == RPC_E_SERVERCALL_RETRYLATER)
+        catch (COMException e) when ((uint)e.ErrorCode == RpcServerCallRetryLater)
         {
             return _cache.GetValueOrDefault(window);
         }
